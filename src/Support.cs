@@ -16,7 +16,7 @@ using System.Windows.Forms;
 using System.Web.Script.Serialization;
 
 class Support : Form {
-    const string Endpoint = "https://support.velvovex.example/session";
+    static string Endpoint => Environment.GetEnvironmentVariable("SUPPORT_ENDPOINT") ?? "https://support.velvovex.example/session";
     string token, code;
     bool busy, leaving, closing;
     /// <summary>
