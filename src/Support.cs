@@ -43,12 +43,10 @@ class Support : Form {
         var logo = new PictureBox { Image = Image.FromStream(typeof(Support).Assembly.GetManifestResourceStream("velvovex.png")), SizeMode = PictureBoxSizeMode.Zoom, BackColor = dark };
         logo.SetBounds(24,12,142,36); header.Controls.Add(logo);
         var divider = new Panel { BackColor = Color.FromArgb(80,84,86) }; divider.SetBounds(187,15,1,30); header.Controls.Add(divider);
-        // This local shadows the title field, which is why the field is reached through this.title
-        // below.
-        var title = new Label { ForeColor = Color.White, Text = "Support", TextAlign = ContentAlignment.MiddleLeft }; title.SetBounds(206,12,180,36); header.Controls.Add(title);
+        var headerTitle = new Label { ForeColor = Color.White, Text = "Support", TextAlign = ContentAlignment.MiddleLeft }; headerTitle.SetBounds(206,12,180,36); header.Controls.Add(headerTitle);
         Place(new Panel { BackColor = red }, 0,60,460,3,"");
-        this.title.Font = new Font("Segoe UI", 23, FontStyle.Bold);
-        Place(this.title,24,70,420,61,"Get help");
+        title.Font = new Font("Segoe UI", 23, FontStyle.Bold);
+        Place(title,24,70,420,61,"Get help");
         Place(hint,26,134,405,143,"");
         // History takes up the same area as the hint and start button. Only one group is visible
         // at a time: Reset shows the hint, and a connected response shows the chat.
