@@ -100,8 +100,8 @@ class Support : Form {
         if (leaving) return; leaving = true; timer.Stop(); end.Enabled = false;
         // The token is copied before Reset clears it, so the end request still names the session
         // being closed.
-        string closing = token; Reset("Ending session..."); start.Enabled = false;
-        try { await Post(new { action="end", token=closing }); status.Text = "Session ended."; }
+        string endingToken = token; Reset("Ending session..."); start.Enabled = false;
+        try { await Post(new { action="end", token=endingToken }); status.Text = "Session ended."; }
         catch { status.Text = "Disconnected here. The server will close any remaining session automatically."; }
         leaving = false; start.Enabled = end.Enabled = true;
     }
