@@ -82,7 +82,7 @@ class Support : Form {
         var json = new JavaScriptSerializer();
         var req = (HttpWebRequest)WebRequest.Create(Endpoint); req.Method = "POST"; req.AllowAutoRedirect = false; req.ContentType = "application/json"; req.Headers["X-Velvovex"] = "1";
         var bytes = System.Text.Encoding.UTF8.GetBytes(json.Serialize(data)); req.ContentLength = bytes.Length;
-        using (var timeout = new System.Threading.CancellationTokenSource(8000))
+        using (var timeout = new CancellationTokenSource(8000))
         using (timeout.Token.Register(req.Abort))
         {
             using (var stream = await req.GetRequestStreamAsync()) await stream.WriteAsync(bytes, 0, bytes.Length);
